@@ -65,6 +65,11 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
         /// not garbage collected.
         /// </summary>
         public static Timer oTimer;
+        /// <summary>
+        /// 1 while a pass runs, so that a timer callback that comes meanwhile does not start a
+        /// second pass on the same static fields.
+        /// </summary>
+        private static int mIsPassRunning = 0;
 
         private System.ComponentModel.IContainer components = null;
 
@@ -111,6 +116,11 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
         /// </summary>
         private void mSendDocument(object sender)
         {
+            // A pass still running makes this callback skip its turn; the next interval tries again.
+            if (Interlocked.CompareExchange(ref mIsPassRunning, 1, 0) != 0)
+            {
+                return;
+            }
             try
             {
                 Helper.mWriteToLog("mSendDocument method called", "TRUE");
@@ -287,6 +297,10 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
                     Helper.mWriteToLog("Inner Message: " + ex.InnerException.Message, mStrCanLogErrors);
                     Helper.mWriteToLog("Inner Message Stack: " + ex.InnerException.StackTrace, mStrCanLogErrors);
                 }
+            }
+            finally
+            {
+                Interlocked.Exchange(ref mIsPassRunning, 0);
             }
         }
 

@@ -44,6 +44,33 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService.Tests
         }
 
         [Fact]
+        public void ATimerCallbackThatComesWhileAPassRunsDoesNotStartASecondPass()
+        {
+            Thread oFirstPass = new Thread(() => Call("mSendDocument", oService));
+            using (NpgsqlConnection oConnection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["DocumentManager"].ConnectionString))
+            {
+                // The first pass waits for the settings table while this transaction locks it.
+                oConnection.Open();
+                NpgsqlTransaction oTransaction = oConnection.BeginTransaction();
+                new NpgsqlCommand("LOCK TABLE SystemSetting", oConnection, oTransaction).ExecuteNonQuery();
+                oFirstPass.Start();
+                while (Convert.ToInt64(Query("SELECT COUNT(*) FROM pg_locks WHERE NOT granted")) == 0)
+                {
+                    Thread.Sleep(50);
+                }
+                Thread oSecondPass = new Thread(() => Call("mSendDocument", oService));
+                oSecondPass.Start();
+                Thread.Sleep(1000);
+                oTransaction.Commit();
+                oSecondPass.Join();
+            }
+            oFirstPass.Join();
+
+            string[] arrLines = File.ReadAllLines(LogPath);
+            Assert.Single(arrLines, strLine => strLine.EndsWith("mSendDocument method called"));
+        }
+
+        [Fact]
         public void APassWhosePasswordFailsToDecryptEndsInTheCatchBlock()
         {
             // The password is encrypted with App.config's SecurityKey, not with ENCRYPTIONKEY.

@@ -258,26 +258,29 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
                     // The sub-path is concatenated as it stands. For example, root "D:\Data" and
                     // "\Document Manager\Docs\" give "D:\Data\Document Manager\Docs\". The stored
                     // sub-path has to carry its own separators.
-                    mStrRootFolderPath += (!string.IsNullOrEmpty(mSubFoldersPath)) ? mSubFoldersPath : string.Empty;
+                    // A local, so a root kept from an earlier pass does not get the sub-path twice.
+                    string strRootFolderPath = mStrRootFolderPath + ((!string.IsNullOrEmpty(mSubFoldersPath)) ? mSubFoldersPath : string.Empty);
 
                     // Without an ENCRYPTIONKEY row, the overload taking a boolean is used.
                     // Otherwise the configured key is used. The stored password must have been
                     // encrypted the same way, or Decrypt fails and the pass ends in the catch
-                    // block.
+                    // block. The field keeps the stored value, so a later pass without the row does
+                    // not decrypt the plain text again.
+                    string strReportServerPassword;
                     if (string.IsNullOrEmpty(mEncryptionKey))
                     {
-                        mStrReportServerPassword = SecurityHelper.Decrypt(mStrReportServerPassword, true);
+                        strReportServerPassword = SecurityHelper.Decrypt(mStrReportServerPassword, true);
                     }
-                    else { mStrReportServerPassword = SecurityHelper.Decrypt(mStrReportServerPassword, mEncryptionKey); }
+                    else { strReportServerPassword = SecurityHelper.Decrypt(mStrReportServerPassword, mEncryptionKey); }
 
                     // Arguments are positional and mostly strings, so their order must match
                     // Helper.mSendDocument exactly. Swapping two of them still compiles.
-                    Helper.mSendDocument(sender, mStrEmailFrom, mStrSMTPServer, mStrRootFolderPath, mStrCanLogErrors,
+                    Helper.mSendDocument(sender, mStrEmailFrom, mStrSMTPServer, strRootFolderPath, mStrCanLogErrors,
                                             mStrFTPServerName, mStrFTPUserName, mStrFTPPassword, mStrEmailBody, mStrEmailSubject,
                                             mStrEmailBCC, mStrMailMergeFieldClassName, mStrBaseURL, mStringAdobeExePath, mStrPDFFitWidth,
                                             mStrPDFAutoSizePdfPage, mStrPDFPageWidth, mStrDFHeaderHeight, mStrPDFFooterHeight,
                                             mStrPDFFooterWidth, mStrPDFEmbedFonts, mStrReportServer, mStrReportServerUserName,
-                                            mStrReportServerPassword, mStrReportServerDomain, mStrReportServiceURL,
+                                            strReportServerPassword, mStrReportServerDomain, mStrReportServiceURL,
                                             mStrReportExecServiceURL, mStrServerReportPath, mEnableOrganizeFileUpload,
                                             mOrganizeRootFolderPath, mIsReqSeparateInputTemplates);
                 }

@@ -107,6 +107,7 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
             // Logging follows the DM_SERVICE_DEBUG value from the last load, which is empty if no
             // pass has run yet.
             Helper.mWriteToLog("Document Manager Service Stopped", mStrCanLogErrors);
+            oTimer?.Dispose();
         }
 
         /// <summary>

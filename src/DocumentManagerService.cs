@@ -40,7 +40,7 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
         public static string mStrPDFFitWidth = "";
         public static string mStrPDFAutoSizePdfPage = "";
         public static string mStrPDFPageWidth = "";
-        public static string mStrDFHeaderHeight = "";
+        public static string mStrPDFHeaderHeight = "";
         public static string mStrPDFFooterHeight = "";
         public static string mStrPDFFooterWidth = "";
         public static string mStrPDFEmbedFonts = "";
@@ -199,7 +199,7 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
                                 mStrPDFPageWidth = dtResult.Rows[i]["Value"].ToString();
                                 break;
                             case "DM_PDFHEADERHEIGHT":
-                                mStrDFHeaderHeight = dtResult.Rows[i]["Value"].ToString();
+                                mStrPDFHeaderHeight = dtResult.Rows[i]["Value"].ToString();
                                 break;
                             case "DM_PDFFOOTERHEIGHT":
                                 mStrPDFFooterHeight = dtResult.Rows[i]["Value"].ToString();
@@ -279,7 +279,7 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
                     Helper.mSendDocument(sender, mStrEmailFrom, mStrSMTPServer, strRootFolderPath, mStrCanLogErrors,
                                             mStrFTPServerName, mStrFTPUserName, mStrFTPPassword, mStrEmailBody, mStrEmailSubject,
                                             mStrEmailBCC, mStrMailMergeFieldClassName, mStrBaseURL, mStringAdobeExePath, mStrPDFFitWidth,
-                                            mStrPDFAutoSizePdfPage, mStrPDFPageWidth, mStrDFHeaderHeight, mStrPDFFooterHeight,
+                                            mStrPDFAutoSizePdfPage, mStrPDFPageWidth, mStrPDFHeaderHeight, mStrPDFFooterHeight,
                                             mStrPDFFooterWidth, mStrPDFEmbedFonts, mStrReportServer, mStrReportServerUserName,
                                             strReportServerPassword, mStrReportServerDomain, mStrReportServiceURL,
                                             mStrReportExecServiceURL, mStrServerReportPath, mEnableOrganizeFileUpload,

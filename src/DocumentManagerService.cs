@@ -95,11 +95,10 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
                 dueTime = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["FREQUENCY"].ToString());
             }
 
-            TimerCallback cb = new TimerCallback(mSendDocument);
             // The first callback runs after one interval, not immediately, and then repeats every
             // interval. The service instance is passed as the state object and reaches
             // mSendDocument as "sender".
-            oTimer = new Timer(cb, this, dueTime, dueTime);
+            oTimer = new Timer(mSendDocument, this, dueTime, dueTime);
         }
 
         protected override void OnStop()
@@ -126,10 +125,8 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
             {
                 Helper.mWriteToLog("mSendDocument method called", "TRUE");
 
-                DataTable dtResult = new DataTable();
-
                 // Get System Data for Windows Service
-                dtResult = Helper.GetSystemSettingDataForWindowsService();
+                DataTable dtResult = Helper.GetSystemSettingDataForWindowsService();
 
                 // With a null or empty settings table this pass does nothing. No documents are
                 // sent, and the earlier static values stay as they are.

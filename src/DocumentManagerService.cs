@@ -90,9 +90,9 @@ namespace PELTANIX.VUE.DocumentManager.WindowsService
             // FREQUENCY is in milliseconds, so 300000 means every five minutes. A non-numeric
             // value makes Convert.ToInt32 throw, and OnStart then fails, so the service does not
             // start.
-            if (System.Configuration.ConfigurationManager.AppSettings["FREQUENCY"] != null)
+            if (ConfigurationManager.AppSettings["FREQUENCY"] != null)
             {
-                dueTime = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["FREQUENCY"].ToString());
+                dueTime = Convert.ToInt32(ConfigurationManager.AppSettings["FREQUENCY"]);
             }
 
             // The first callback runs after one interval, not immediately, and then repeats every
